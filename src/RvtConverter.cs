@@ -273,6 +273,37 @@ public class RvtConverter
     set { m_BasePointTransform = value; }
   }
 
+  //МЕТОД PublishRevitElements
+  //---------------------
+  public void PublishRevitElements()
+  {
+    IList<Element> Elements = new FilteredElementCollector(m_doc).WhereElementIsNotElementType().ToElements();
+    Options EOptions = new Options();
+    EOptions.DetailLevel = ViewDetailLevel.Fine;
+
+    for (int i = 0; i < Elements.Count; i++)
+    {
+      // Оси публикует PublishRevitGrids.
+      if (Elements[i] is Grid)
+        continue;
+
+      int IdElement = PublishRvtElement(Elements[i], Elements[i].Name, Elements[i].Category?.Name, 1);
+      if (IdElement == -1)
+        continue;
+
+      CSMesh pMesh = null;
+      foreach (GeometryObject GeomObj in Elements[i].get_Geometry(EOptions))
+      {
+        if (GeomObj is Solid)
+          ConvertSolidToCSMesh(GeomObj as Solid, ref pMesh, Elements[i] is Autodesk.Revit.DB.Structure.Rebar);
+      }
+
+      if (pMesh != null)
+        PublishRvtGraphics(pMesh, new CSVectorD3(0, 0, 0), IdElement, null);
+    }
+  }
+  // КОНЕЦ МЕТОДА
+
   //методы помогающие публиковать объекты Revit
   private int PublishRvtElement(Autodesk.Revit.DB.Element pElement, string ObjName, string ObjCategory, int idSysStatus)
   {
