@@ -169,11 +169,10 @@ public class RvtConverter
       for (int i = 1; i < ArcGrids.Count; i++ )
       {
         XYZ NextCenter = (ArcGrids[i].Curve as Arc).Center;
-        // Only the previous distinct center is compared, so arcs that share a center but are not
-        // adjacent in collector order add that center more than once.
-        if (!(Math.Abs(ArcGridCenterPos[ArcGridCenterPos.Count-1].X - NextCenter.X) < 0.00001 &&
-          Math.Abs(ArcGridCenterPos[ArcGridCenterPos.Count-1].Y - NextCenter.Y) < 0.00001 &&
-          Math.Abs(ArcGridCenterPos[ArcGridCenterPos.Count-1].Z - NextCenter.Z) < 0.00001))
+        // Every center listed so far is compared, so each distinct center is listed once.
+        if (!ArcGridCenterPos.Any(Pos => Math.Abs(Pos.X - NextCenter.X) < 0.00001 &&
+          Math.Abs(Pos.Y - NextCenter.Y) < 0.00001 &&
+          Math.Abs(Pos.Z - NextCenter.Z) < 0.00001))
           ArcGridCenterPos.Add((ArcGrids[i].Curve as Arc).Center);
       }
 
@@ -197,10 +196,12 @@ public class RvtConverter
             }
           }
         }
-        // Centers with no radial lines add no list here, while the arc-list loop below still adds
-        // one, so the two lists stay in step only when every center has radial lines.
+        // Centers with no radial lines are left out here and in the arc-list loop below, so the two
+        // lists stay in step.
         if (RadGridAxes.Count!=0)
           ArcRadGridAxesBySys.Add(RadGridAxes);
+        else
+          ArcGridCenterPos.RemoveAt(i--);
       }
 
       for (int i = 0; i < ArcGridCenterPos.Count; i++ )
@@ -475,11 +476,10 @@ public class RvtConverter
     float FromX=0, FromY=0, FromZ=0;
     if (ArcGridAxes != null)
     {
-        // Arc centers are in feet and are passed without conversion to millimetres, unlike the
-        // other coordinates.
-        FromX = (float)(ArcGridAxes[0].Curve as Arc).Center.X;
-        FromY = (float)(ArcGridAxes[0].Curve as Arc).Center.Y;
-        FromZ = (float)(ArcGridAxes[0].Curve as Arc).Center.Z;
+        // Arc centers are in feet and are converted to millimetres, like the other coordinates.
+        FromX = (float)((ArcGridAxes[0].Curve as Arc).Center.X * 304.8);
+        FromY = (float)((ArcGridAxes[0].Curve as Arc).Center.Y * 304.8);
+        FromZ = (float)((ArcGridAxes[0].Curve as Arc).Center.Z * 304.8);
     }
 
     CSElement CSGrid = new CSElement();
@@ -589,7 +589,7 @@ public class RvtConverter
 
     // j0 keeps child ids unique within the grid tree; ids 1 to 3 are used above, and each new node
     // takes the next value.
-    int j0 = 0;
+    int j0 = 3;
     if (LineGridAxes != null)
     {
         CSElement CSFirstPoint = CSPoints.AddChild(FirstGrid.Name);
@@ -652,9 +652,9 @@ public class RvtConverter
     {
         for (int i = 0; i < ArcGridAxes.Count; i++)
         {
-            // Ring positions are added under the X AxisPoints node, next to the straight points,
-            // and their POSITION is the radius in millimetres.
-            CSElement CSCirclePoints = CSPoints.AddChild(ArcGridAxes[i].Name);
+            // Ring positions are added under the X AxisPointsConcentric node, and their POSITION is
+            // the radius in millimetres.
+            CSElement CSCirclePoints = CSConcentric.AddChild(ArcGridAxes[i].Name);
 
             strPar = "COLOR";
             CSCirclePoints.AddParameter(strPar, "0", strPar, "");
@@ -766,10 +766,9 @@ public class RvtConverter
                 //Для определения угла
                 Line LineRad = GridAxes[i].Curve as Line;
                 XYZ dr = LineRad.Direction;
-                // The angle comes from the X component of the direction in degrees (57.3 ≈ 180/π),
-                // e.g. direction (0,1,0) gives 90; it does not tell mirrored angles apart, such as
-                // 30° from −30°.
-                col = (int)((Math.Acos(dr.X) * 57.3));
+                // The direction's own angle in whole degrees, 0 to 359, e.g. direction (0,1,0) gives
+                // 90 and 30° below X gives 330.
+                col = ((int)Math.Round(Math.Atan2(dr.Y, dr.X) * 180 / Math.PI) + 360) % 360;
             }
 
             if (LineGridAxes != null)
@@ -902,7 +901,7 @@ public class RvtConverter
             double ArcAngle = GridArc.Length / GridArc.Radius;
             ModelStudio.Graphics3D.CSVector3 RotatedVect = new ModelStudio.Graphics3D.CSVector3(
                 (float)(Math.Cos(ArcAngle) * StartVect.x - Math.Sin(ArcAngle) * StartVect.y),
-                (float)(Math.Sin(ArcAngle) * StartVect.x - Math.Cos(ArcAngle) * StartVect.y),
+                (float)(Math.Sin(ArcAngle) * StartVect.x + Math.Cos(ArcAngle) * StartVect.y),
                 0f);
 
             ModelStudio.Graphics3D.CSVector3 MarkPoint = new ModelStudio.Graphics3D.CSVector3();
