@@ -15,6 +15,9 @@ static class Db
 {
   public const string Server = "localhost", Name = "rvtpublish", User = "rvt", Password = "rvt";
 
+  // The publisher makes its tables on connect: a test that reads them first finds them there.
+  static Db() { Connect(new Document()).Disconnect(); }
+
   public static RvtConverter Connect(Document Doc, string UserPassword = Password, string Provider = "PGSQL")
   {
     RvtConverter Converter = new RvtConverter { m_doc = Doc };
