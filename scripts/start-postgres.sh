@@ -5,7 +5,12 @@ set -e
 if ! command -v pg_ctlcluster >/dev/null 2>&1; then
   apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -y -q postgresql
 fi
-service postgresql start
+if ! su postgres -c "psql -qc 'SELECT 1'" >/dev/null 2>&1; then
+  # No server answers: a socket lock file left behind names a dead server's pid, which another
+  # process may hold now, and the server would refuse to start.
+  rm -f /var/run/postgresql/.s.PGSQL.*.lock
+  service postgresql start
+fi
 until su postgres -c "psql -qc 'SELECT 1'" >/dev/null 2>&1; do sleep 1; done
 su postgres -c "psql -qc \"DO \\\$\\\$ BEGIN IF NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'rvt') THEN
   CREATE ROLE rvt LOGIN PASSWORD 'rvt'; END IF; END \\\$\\\$\""
