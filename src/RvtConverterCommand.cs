@@ -18,7 +18,7 @@ public class RvtConverterCommand : IExternalCommand
     string SettingsPath = Path.Combine(Path.GetDirectoryName(typeof(RvtConverterCommand).Assembly.Location),
                                        "RvtConverter.settings");
     Dictionary<string, string> Settings = File.ReadAllLines(SettingsPath).Where(Row => Row.Contains('='))
-      .ToDictionary(Row => Row.Substring(0, Row.IndexOf('=')).Trim(), Row => Row.Substring(Row.IndexOf('=') + 1).Trim());
+      .Select(Row => Row.Split('=', 2)).ToDictionary(Pair => Pair[0].Trim(), Pair => Pair[1].Trim());
 
     RvtConverter Converter = new RvtConverter();
     Converter.m_doc = CommandData.Application.ActiveUIDocument.Document;
