@@ -459,9 +459,13 @@ public class RvtConverter
     int TakenGridCount = 0;
     if (LineGridAxes != null)
     {
+        // Numbered lines go before lettered ones, each group in collector order.
+        LineGridAxes = LineGridAxes.OrderBy(Axis => Axis.Name[0] > 57).ToList();
         FirstGrid = LineGridAxes[0];
         // Characters above 57 ('9') are taken as letter names; the first lettered line divides
         // X-axis lines (before it) from Y-axis lines (from it on).
+        // With no lettered line, all are X-axis lines.
+        TakenGridCount = LineGridAxes.Count;
         for (int i = 0; i < LineGridAxes.Count; i++)
             if (LineGridAxes[i].Name[0] > 57)
             {
@@ -485,8 +489,6 @@ public class RvtConverter
     CSElement CSGrid = new CSElement();
     CSGrid.Name = Name;
 
-    strPar = "DIRECTION_X";
-    CSGrid.AddParameter(strPar,"{1;0;0}",strPar,"");
     CSGrid.Id = 1;
 
     strPar = "DIRECTION_X";
@@ -720,7 +722,7 @@ public class RvtConverter
     strAxis = "CoordinateGridAxisPoints";
     CSPointsP.AddParameter("SYS_CATEGORY_GROUP", strAxis, "Группа данных", strAxis);
 
-    if (LineGridAxes != null)
+    if (TakenGrid != null)
     {
         // The first lettered line is position 0 on the Y axis.
         CSElement CSPoints2 = CSPointsR.AddChild(TakenGrid.Name);

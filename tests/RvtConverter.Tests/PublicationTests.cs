@@ -42,21 +42,31 @@ public class PublicationTests
     Assert.False(Converter.BeginPublication(3));
   }
 
-  [Fact]
-  public void PublishRevitGrids_PublishesARectilinearGrid()
+  [Theory]
+  [InlineData("1 2 3 А Б")]
+  [InlineData("1 А 2 Б 3")]
+  [InlineData("1 2 3")]
+  public void PublishRevitGrids_PublishesARectilinearGrid(string Names)
   {
+    // Lines 1, 2, 3 at 6000 mm and lines А, Б at 5000 mm, made in the order named.
     Document Doc = new Document();
-    ExampleModel.AddRectilinearGrid(Doc);
+    foreach (string Name in Names.Split(' '))
+    {
+      int k = "123АБ".IndexOf(Name);
+      Autodesk.Revit.DB.Grid.Create(Doc, k < 3 ? Line.CreateBound(ExampleModel.Mm(k * 6000, -1000, 0), ExampleModel.Mm(k * 6000, 6000, 0))
+                             : Line.CreateBound(ExampleModel.Mm(-1000, (k - 3) * 5000, 0), ExampleModel.Mm(13000, (k - 3) * 5000, 0))).Name = Name;
+    }
     int CoordGridId = -1;
     int Publication = Db.Publish(Doc, Converter => { Converter.PublishRevitGrids(); CoordGridId = Converter.CoordGridId; });
 
     int Grid = Db.Element(Publication, "Revit-КС 1");
     Assert.Equal(Grid, CoordGridId);
     Assert.Equal(new[] { "0", "6000", "12000" }, Db.Positions(Grid, "AXIS_X", "AxisPoints"));
-    Assert.Equal(new[] { "0", "5000" }, Db.Positions(Grid, "AXIS_Y", "AxisPoints"));
+    Assert.Equal(Names.Contains('А') ? new[] { "0", "5000" } : new string[0], Db.Positions(Grid, "AXIS_Y", "AxisPoints"));
     List<JsonElement> Curves = (List<JsonElement>)Db.Mesh(Grid)["curves"];
-    Assert.Equal(5, Curves.Count(Curve => Curve.GetProperty("type").GetString() == "CSPolyline"));
-    Assert.Equal(5, Curves.Count(Curve => Curve.GetProperty("type").GetString() == "CSCircle" &&
+    int Lines = Names.Split(' ').Length;
+    Assert.Equal(Lines, Curves.Count(Curve => Curve.GetProperty("type").GetString() == "CSPolyline"));
+    Assert.Equal(Lines, Curves.Count(Curve => Curve.GetProperty("type").GetString() == "CSCircle" &&
                                           Curve.GetProperty("curve").GetProperty("fRadius").GetSingle() == 800));
   }
 }
