@@ -186,10 +186,10 @@ public class RvtConverter
           {
             // A straight grid line that passes within 0.00001 ft of an arc center counts as a
             // radial axis of that circular system.
-            bool inter = ((GridElements[l] as Grid).Curve.Distance(Center) < 0.00001) ? true : false;
+            bool inter = (GridElements[l] as Grid).Curve.Distance(Center) < 0.00001;
             // TakenGrids makes each straight line belong to at most one radial system, the first
             // whose center it passes through.
-            if ((Math.Abs(Convert.ToInt32(inter)) != 0) && !TakenGrids.Contains(l))
+            if (inter && !TakenGrids.Contains(l))
             {
               RadGridAxes.Add(GridElements[l] as Grid);
               TakenGrids.Add(l);
@@ -509,11 +509,8 @@ public class RvtConverter
     CSGrid.AddParameter(strPar, "1", strPar, "");
 
     //Начало сетки
-    double Herewego = FromZ;
-    double Herewego2 = FromY;
-    double Herewego3 = FromX;
     // The origin is written as {X;Y;Z}, with each component rounded to a whole number.
-    CSGrid.AddParameter("ORIGIN", "{" + System.Math.Round(Herewego3) + ";" + System.Math.Round(Herewego2) + ";" + System.Math.Round(Herewego) + "}", "ORIGIN", "");
+    CSGrid.AddParameter("ORIGIN", "{" + System.Math.Round(FromX) + ";" + System.Math.Round(FromY) + ";" + System.Math.Round(FromZ) + "}", "ORIGIN", "");
     //Высота текста
     strPar = "TEXT_HEIGHT";
     CSGrid.AddParameter(strPar, "250", strPar, "");
@@ -969,13 +966,10 @@ public class RvtConverter
         CSPolyline pl1 = new CSPolyline(StartPt, EndPt);
         pMesh.AddCurve(pl1, false);
 
-        double FirstClassPstVal = FirstPointOf.Z*304.8;
-        double SecondClassPstVal = FirstPointOf.Y*304.8;
-        double ThrClassPstVal = FirstPointOf.X*304.8;
         ModelStudio.Graphics3D.CSVector3 newCenter2 = new ModelStudio.Graphics3D.CSVector3(
-            (float)(ThrClassPstVal - ((Line)Base.Curve).Direction.X*800),
-            (float)(SecondClassPstVal - ((Line)Base.Curve).Direction.Y*800),
-            (float)(FirstClassPstVal - ((Line)Base.Curve).Direction.Z*800));
+            (float)(FirstPointOf.X*304.8 - ((Line)Base.Curve).Direction.X*800),
+            (float)(FirstPointOf.Y*304.8 - ((Line)Base.Curve).Direction.Y*800),
+            (float)(FirstPointOf.Z*304.8 - ((Line)Base.Curve).Direction.Z*800));
 
         CSCircle circle2 = new CSCircle();
         circle2.fRadius = 800;
