@@ -186,10 +186,10 @@ public class RvtConverter
           {
             // A straight grid line that passes within 0.00001 ft of an arc center counts as a
             // radial axis of that circular system.
-            bool inter = (GridElements[l] as Grid).Curve.Distance(Center) < 0.00001;
+            bool PassesCenter = (GridElements[l] as Grid).Curve.Distance(Center) < 0.00001;
             // TakenGrids makes each straight line belong to at most one radial system, the first
             // whose center it passes through.
-            if (inter && !TakenGrids.Contains(l))
+            if (PassesCenter && !TakenGrids.Contains(l))
             {
               RadGridAxes.Add(GridElements[l] as Grid);
               TakenGrids.Add(l);
@@ -373,8 +373,8 @@ public class RvtConverter
     {
       do
       {
-        Face PlanarFace = (Face)FaceIter.Current;
-        Autodesk.Revit.DB.Material MatofFace = m_doc.GetElement(PlanarFace.MaterialElementId) as Autodesk.Revit.DB.Material;
+        Face SolidFace = (Face)FaceIter.Current;
+        Autodesk.Revit.DB.Material MatofFace = m_doc.GetElement(SolidFace.MaterialElementId) as Autodesk.Revit.DB.Material;
 
         CSMaterial CsFaceMaterial;
 
@@ -385,29 +385,29 @@ public class RvtConverter
 
         pMesh.SetCurrentMaterial(CsFaceMaterial);
 
-        Autodesk.Revit.DB.Mesh m;
+        Autodesk.Revit.DB.Mesh FaceMesh;
 
         // Rebar faces use a coarser triangulation level of 0.1 to keep small bars light; other
         // faces use the default level.
         if (isRebar == true)
-          m = PlanarFace.Triangulate(0.1);
+          FaceMesh = SolidFace.Triangulate(0.1);
         else
-          m = PlanarFace.Triangulate();
+          FaceMesh = SolidFace.Triangulate();
 
         Autodesk.Revit.DB.UV p = new Autodesk.Revit.DB.UV(0, 0);
         // The normal is sampled only at UV (0,0), so every triangle of a curved face gets one flat
         // normal.
-        Autodesk.Revit.DB.XYZ Normal = PlanarFace.ComputeNormal(p);
+        Autodesk.Revit.DB.XYZ Normal = SolidFace.ComputeNormal(p);
 
         ModelStudio.Graphics3D.CSVector3 vtNormal = new ModelStudio.Graphics3D.CSVector3();
         vtNormal.x = (float)Normal.X * -1;
         vtNormal.y = (float)Normal.Y * -1;
         vtNormal.z = (float)Normal.Z * -1;
 
-        for (int index = 0; index < m.NumTriangles; ++index)
+        for (int index = 0; index < FaceMesh.NumTriangles; ++index)
         {
           //Получить треугольник
-          MeshTriangle MeshTr = m.get_Triangle(index);
+          MeshTriangle MeshTr = FaceMesh.get_Triangle(index);
           XYZ vA = MeshTr.get_Vertex(0);
           CSVector3 ptA = new CSVector3();
           // Revit internal coordinates are in feet; multiplying by 304.8 gives millimetres, e.g.
@@ -521,27 +521,27 @@ public class RvtConverter
     CSGrid.AddParameter(strPar, strValue, strPar, strValue);
 
     //Тип сетки
-    int grid = 0;
+    int GridType = 0;
     // TYPE_GRID is 2 for a circular system and 0 for a rectilinear one.
     if (ArcGridAxes != null)
-        grid = 2;
+        GridType = 2;
     else
-        grid = 0;
-    CSGrid.AddParameter("TYPE_GRID", grid.ToString(), "TYPE_GRID", "");
+        GridType = 0;
+    CSGrid.AddParameter("TYPE_GRID", GridType.ToString(), "TYPE_GRID", "");
 
     //Тип оси и нумерация
-    int grid2 = 0;
-    int gridcoord = 0;
+    int AxisType = 0;
+    int XLettersOrNum = 0;
 
     if (ArcGridAxes != null)
     {
-        grid2 = 1;
+        AxisType = 1;
         // For circular systems, the first arc's name decides letter or digit numbering on the X
         // axis.
         if (ArcGridAxes[0].Name[0] <= 57)
-            gridcoord = 0;
+            XLettersOrNum = 0;
         else
-            gridcoord = 1;
+            XLettersOrNum = 1;
     }
 
     //Ось X / уникальный ID 2
@@ -557,7 +557,7 @@ public class RvtConverter
     strPar = "DEFAULT_STEP_CIR";
     CSX.AddParameter(strPar, "90", strPar, "");
 
-    CSX.AddParameter("LETTER_NUMBERING", gridcoord.ToString(), "LETTER_NUMBERING", "");
+    CSX.AddParameter("LETTER_NUMBERING", XLettersOrNum.ToString(), "LETTER_NUMBERING", "");
 
     strPar = "OFFSET_BOTTOM";
     CSX.AddParameter(strPar, "0", strPar, "");
@@ -565,8 +565,8 @@ public class RvtConverter
     strPar = "OFFSET_TOP";
     CSX.AddParameter(strPar, "0", strPar, "");
 
-    CSX.AddParameter("TYPE_AXIS", grid2.ToString(), "TYPE_AXIS", "");
-    CSX.AddParameter("TYPE_NUMBERING", gridcoord.ToString(), "TYPE_NUMBERING", "");
+    CSX.AddParameter("TYPE_AXIS", AxisType.ToString(), "TYPE_AXIS", "");
+    CSX.AddParameter("TYPE_NUMBERING", XLettersOrNum.ToString(), "TYPE_NUMBERING", "");
 
     CSElement CSPoints = CSX.AddChild("AxisPoints");
     CSPoints.Id = 3;
@@ -618,25 +618,25 @@ public class RvtConverter
                 // the direction's length, is the perpendicular distance between the two lines;
                 // e.g. 19.685 ft ×304.8 gives 6000 mm.
                 double DistanceMM = CrossVect.GetLength() * 304.8;
-                int col = (int)(DistanceMM / AxisDir.GetLength() + 0.5);
+                int Position = (int)(DistanceMM / AxisDir.GetLength() + 0.5);
 
-                CSElement CSPointsRad = CSPoints.AddChild(GridAxes[i].Name);
+                CSElement CSXPoint = CSPoints.AddChild(GridAxes[i].Name);
                 strPar = "COLOR";
-                CSPointsRad.AddParameter(strPar, "0", strPar, "");
+                CSXPoint.AddParameter(strPar, "0", strPar, "");
 
                 //Параметры div (деления на оси координатной сетки)
                 j0 = j0 + 1;
-                CSPointsRad.Id = j0;
+                CSXPoint.Id = j0;
 
                 strAxis = "CoordinateGridAxisPoint";
-                CSPointsRad.AddParameter("SYS_CATEGORY_GROUP", strAxis, "Группа данных", strAxis);
+                CSXPoint.AddParameter("SYS_CATEGORY_GROUP", strAxis, "Группа данных", strAxis);
 
                 strPar = "IS_ACTIVE";
-                CSPointsRad.AddParameter(strPar, "1", strPar, "");
+                CSXPoint.AddParameter(strPar, "1", strPar, "");
 
                 //Перебор осевых точек
                 strPar = "POSITION";
-                CSPointsRad.AddParameter(strPar, col.ToString(), strPar, "");
+                CSXPoint.AddParameter(strPar, Position.ToString(), strPar, "");
             }
         }
     }
@@ -678,7 +678,7 @@ public class RvtConverter
     int LettersOrNum = 0;
     if (RadGridAxes != null)
     {
-        grid2 = 2;
+        AxisType = 2;
         if (RadGridAxes[0].Name[0] > 57)
             LettersOrNum = 1;
     }
@@ -704,7 +704,7 @@ public class RvtConverter
     strPar = "OFFSET_TOP";
     CSY.AddParameter(strPar, "0", strPar, "");
 
-    CSY.AddParameter("TYPE_AXIS", grid2.ToString(), "TYPE_AXIS", "");
+    CSY.AddParameter("TYPE_AXIS", AxisType.ToString(), "TYPE_AXIS", "");
     CSY.AddParameter("TYPE_NUMBERING", LettersOrNum.ToString(), "TYPE_NUMBERING", "");
 
     CSElement CSPointsR = CSY.AddChild("AxisPoints");
@@ -722,21 +722,21 @@ public class RvtConverter
     if (TakenGrid != null)
     {
         // The first lettered line is position 0 on the Y axis.
-        CSElement CSPoints2 = CSPointsR.AddChild(TakenGrid.Name);
+        CSElement CSYFirstPoint = CSPointsR.AddChild(TakenGrid.Name);
         j0 = j0 + 1;
-        CSPoints2.Id = j0;
+        CSYFirstPoint.Id = j0;
         strPar = "COLOR";
-        CSPoints2.AddParameter(strPar, "0", strPar, "");
+        CSYFirstPoint.AddParameter(strPar, "0", strPar, "");
 
         strAxis = "CoordinateGridAxisPoint";
-        CSPoints2.AddParameter("SYS_CATEGORY_GROUP", strAxis, "Группа данных", strAxis);
+        CSYFirstPoint.AddParameter("SYS_CATEGORY_GROUP", strAxis, "Группа данных", strAxis);
 
         strPar = "IS_ACTIVE";
-        CSPoints2.AddParameter(strPar, "1", strPar, "");
+        CSYFirstPoint.AddParameter(strPar, "1", strPar, "");
 
         //Перебор осевых точек
         strPar = "POSITION";
-        CSPoints2.AddParameter(strPar, "0", strPar, "");
+        CSYFirstPoint.AddParameter(strPar, "0", strPar, "");
     }
 
     int j;
@@ -751,14 +751,14 @@ public class RvtConverter
     {
         if (GridAxes[i].IsCurved == false)
         {
-            int col;
+            int Position;
             if (LineGridAxes != null)
             {
                 XYZ ToTaken = TakenGrid.Curve.GetEndPoint(0) - GridAxes[i].Curve.GetEndPoint(0);
                 XYZ AxisDir = GridAxes[i].Curve.GetEndPoint(1) - GridAxes[i].Curve.GetEndPoint(0);
                 XYZ CrossVect = ToTaken.CrossProduct(AxisDir);
                 double DistanceMM = CrossVect.GetLength() * 304.8;
-                col = (int)(DistanceMM / AxisDir.GetLength() + 0.5);
+                Position = (int)(DistanceMM / AxisDir.GetLength() + 0.5);
             }
             else
             {
@@ -767,51 +767,51 @@ public class RvtConverter
                 XYZ dr = LineRad.Direction;
                 // The direction's own angle in whole degrees, 0 to 359, e.g. direction (0,1,0) gives
                 // 90 and 30° below X gives 330.
-                col = ((int)Math.Round(Math.Atan2(dr.Y, dr.X) * 180 / Math.PI) + 360) % 360;
+                Position = ((int)Math.Round(Math.Atan2(dr.Y, dr.X) * 180 / Math.PI) + 360) % 360;
             }
 
             if (LineGridAxes != null)
             {
-                CSElement CSPothers2 = CSPointsR.AddChild(GridAxes[i].Name);
+                CSElement CSYPoint = CSPointsR.AddChild(GridAxes[i].Name);
 
                 strPar = "COLOR";
-                CSPothers2.AddParameter(strPar, "0", strPar, "");
+                CSYPoint.AddParameter(strPar, "0", strPar, "");
 
                 //Параметры div (деления на оси координатной сетки)
                 j0 = j0 + 1;
-                CSPothers2.Id = j0;
+                CSYPoint.Id = j0;
 
                 strAxis = "CoordinateGridAxisPoint";
-                CSPothers2.AddParameter("SYS_CATEGORY_GROUP", strAxis, "Группа данных", strAxis);
+                CSYPoint.AddParameter("SYS_CATEGORY_GROUP", strAxis, "Группа данных", strAxis);
 
                 strPar = "IS_ACTIVE";
-                CSPothers2.AddParameter(strPar, "1", strPar, "");
+                CSYPoint.AddParameter(strPar, "1", strPar, "");
 
                 //Перебор осевых точек
                 strPar = "POSITION";
-                CSPothers2.AddParameter(strPar, col.ToString(), strPar, "");
+                CSYPoint.AddParameter(strPar, Position.ToString(), strPar, "");
             }
 
             if (RadGridAxes != null)
             {
-                CSElement CSSecond = CSPointsP.AddChild(GridAxes[i].Name);
+                CSElement CSAnglePoint = CSPointsP.AddChild(GridAxes[i].Name);
 
                 strPar = "COLOR";
-                CSSecond.AddParameter(strPar, "0", strPar, "");
+                CSAnglePoint.AddParameter(strPar, "0", strPar, "");
 
                 //Параметры div (деления на оси координатной сетки)
                 j0 = j0 + 1;
-                CSSecond.Id = j0;
+                CSAnglePoint.Id = j0;
 
                 strAxis = "CoordinateGridAxisPoint";
-                CSSecond.AddParameter("SYS_CATEGORY_GROUP", strAxis, "Группа данных", strAxis);
+                CSAnglePoint.AddParameter("SYS_CATEGORY_GROUP", strAxis, "Группа данных", strAxis);
 
                 strPar = "IS_ACTIVE";
-                CSSecond.AddParameter(strPar, "1", strPar, "");
+                CSAnglePoint.AddParameter(strPar, "1", strPar, "");
 
                 //Перебор осевых точек
                 strPar = "POSITION";
-                CSSecond.AddParameter(strPar, col.ToString(), strPar, "");
+                CSAnglePoint.AddParameter(strPar, Position.ToString(), strPar, "");
             }
         }
     }
@@ -966,14 +966,14 @@ public class RvtConverter
         CSPolyline pl1 = new CSPolyline(StartPt, EndPt);
         pMesh.AddCurve(pl1, false);
 
-        ModelStudio.Graphics3D.CSVector3 newCenter2 = new ModelStudio.Graphics3D.CSVector3(
+        ModelStudio.Graphics3D.CSVector3 MarkCenter = new ModelStudio.Graphics3D.CSVector3(
             (float)(FirstPointOf.X*304.8 - ((Line)Base.Curve).Direction.X*800),
             (float)(FirstPointOf.Y*304.8 - ((Line)Base.Curve).Direction.Y*800),
             (float)(FirstPointOf.Z*304.8 - ((Line)Base.Curve).Direction.Z*800));
 
         CSCircle circle2 = new CSCircle();
         circle2.fRadius = 800;
-        circle2.ptCenter = newCenter2;
+        circle2.ptCenter = MarkCenter;
         circle2.vtNormal = new ModelStudio.Graphics3D.CSVector3(0.0f, 0.0f, 1.0f);
 
         pMesh.AddCurve(circle2, false);
@@ -981,13 +981,13 @@ public class RvtConverter
 
     // The element is published first because its id is needed to attach the graphics; the mesh is
     // in millimetres with a base point at the origin.
-    int ValBase = m_publisher.PublishElement(CSGrid, "structure_data", 1);
+    int GridId = m_publisher.PublishElement(CSGrid, "structure_data", 1);
     List<CSMesh> CSMeshes = new List<CSMesh>(1);
     List<CSVectorD3> CSBasePoints = new List<CSVectorD3>(1);
     CSVectorD3 ptBase = new CSVectorD3(0, 0, 0);
     CSBasePoints.Add(ptBase);
     CSMeshes.Add(pMesh);
-    m_publisher.PublishGraphics(CSMeshes, CSBasePoints, ValBase, 0, null, null);
-    return ValBase;
+    m_publisher.PublishGraphics(CSMeshes, CSBasePoints, GridId, 0, null, null);
+    return GridId;
   }
 }
