@@ -15,13 +15,15 @@ public static class ExampleModel
 
   public static XYZ Mm(double X, double Y, double Z) => new XYZ(X * FeetPerMm, Y * FeetPerMm, Z * FeetPerMm);
 
-  // Lines 1, 2, 3 at 6000 mm and lines А, Б at 5000 mm.
-  public static void AddRectilinearGrid(Document Doc)
+  // Lines 1, 2, 3 at 6000 mm and lines А, Б at 5000 mm, made in the order named.
+  public static void AddRectilinearGrid(Document Doc, string Names = "1 2 3 А Б")
   {
-    for (int i = 0; i < 3; i++)
-      Grid.Create(Doc, Line.CreateBound(Mm(i * 6000, -1000, 0), Mm(i * 6000, 6000, 0))).Name = (i + 1).ToString();
-    for (int i = 0; i < 2; i++)
-      Grid.Create(Doc, Line.CreateBound(Mm(-1000, i * 5000, 0), Mm(13000, i * 5000, 0))).Name = "АБ"[i].ToString();
+    foreach (string Name in Names.Split(' '))
+    {
+      int i = "123АБ".IndexOf(Name);
+      Grid.Create(Doc, i < 3 ? Line.CreateBound(Mm(i * 6000, -1000, 0), Mm(i * 6000, 6000, 0))
+                             : Line.CreateBound(Mm(-1000, (i - 3) * 5000, 0), Mm(13000, (i - 3) * 5000, 0))).Name = Name;
+    }
   }
 
   // A convex box with one material on all faces.

@@ -48,14 +48,8 @@ public class PublicationTests
   [InlineData("1 2 3")]
   public void PublishRevitGrids_PublishesARectilinearGrid(string Names)
   {
-    // Lines 1, 2, 3 at 6000 mm and lines А, Б at 5000 mm, made in the order named.
     Document Doc = new Document();
-    foreach (string Name in Names.Split(' '))
-    {
-      int k = "123АБ".IndexOf(Name);
-      Autodesk.Revit.DB.Grid.Create(Doc, k < 3 ? Line.CreateBound(ExampleModel.Mm(k * 6000, -1000, 0), ExampleModel.Mm(k * 6000, 6000, 0))
-                             : Line.CreateBound(ExampleModel.Mm(-1000, (k - 3) * 5000, 0), ExampleModel.Mm(13000, (k - 3) * 5000, 0))).Name = Name;
-    }
+    ExampleModel.AddRectilinearGrid(Doc, Names);
     int CoordGridId = -1;
     int Publication = Db.Publish(Doc, Converter => { Converter.PublishRevitGrids(); CoordGridId = Converter.CoordGridId; });
 
